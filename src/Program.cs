@@ -101,7 +101,7 @@ internal static class Program
         }
     }
 
-    public static void Website()
+    public static void OpenWebsite()
     {
         Process.Start(new ProcessStartInfo(Site.GetLeftPart(UriPartial.Authority) + "/panel?connectLauncher=1") { UseShellExecute = true });
     }
@@ -153,7 +153,7 @@ internal class LauncherForm : Form
             core.NavigationStarting += delegate (object s, CoreWebView2NavigationStartingEventArgs e) { if (!Program.Allowed(e.Uri) && !e.Uri.StartsWith("about:")) e.Cancel = true; };
             // Popups never open inside the launcher; a popup to the site opens the panel page in
             // the default browser instead.
-            core.NewWindowRequested += delegate (object s, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; if (Program.Allowed(e.Uri)) Program.Website(); };
+            core.NewWindowRequested += delegate (object s, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; if (Program.Allowed(e.Uri)) Program.OpenWebsite(); };
             core.WebMessageReceived += delegate (object s, CoreWebView2WebMessageReceivedEventArgs e)
             {
                 // Messages from pages on other origins are ignored.
@@ -162,7 +162,7 @@ internal class LauncherForm : Form
                 {
                     var message = Program.Json.Deserialize<Dictionary<string, object>>(e.WebMessageAsJson);
                     var type = Convert.ToString(message["type"]);
-                    if (type == "open-website") Program.Website();
+                    if (type == "open-website") Program.OpenWebsite();
                     else if (type == "version") SendVersion();
                     else if (type == "apply-version")
                     {
