@@ -136,7 +136,7 @@ internal class LauncherForm : Form
         // WaitForConnection, and the browser is disposed before Cleanup so its files can be
         // removed.
         FormClosed += (s, e) => { closing = true; if (pipe != null) pipe.Dispose(); browser.Dispose(); Cleanup(); };
-        Task.Run(new Action(Listen));
+        Task.Run(Listen);
     }
 
     private async Task Start()
